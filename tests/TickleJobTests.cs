@@ -79,6 +79,24 @@ namespace Tests
         }
 
         [Fact]
+        public void CaptivesDownedAndHurtLegsAreLikelyRestrainedUnlessUnconscious()
+        {
+            Pawn prisoner = Spawn("Pris", 4, 4, raiders);
+            prisoner.guest.SetGuestStatus(player, GuestStatus.Prisoner);
+            Pawn downed = Spawn("Dora", 5, 5);
+            AddHediff(downed, "Crippled");
+            Pawn limping = Spawn("Lou", 3, 3);
+            AddHediff(limping, "BrokenLeg");
+            Pawn sleepingPrisoner = Spawn("Sid", 2, 2, raiders);
+            sleepingPrisoner.guest.SetGuestStatus(player, GuestStatus.Prisoner);
+            AddHediff(sleepingPrisoner, "Anesthetic");
+
+            Assert.True(limping.health.capacities.GetLevel(PawnCapacityDefOf.Moving) > 0.5f);
+            Assert.All(new[] { prisoner, downed, limping }, pawn => Assert.True(TickleUtility.IsLikelyRestrained(pawn)));
+            Assert.All(new[] { alice, sleepingPrisoner, null }, pawn => Assert.False(TickleUtility.IsLikelyRestrained(pawn)));
+        }
+
+        [Fact]
         public void FatigueAndAnOngoingTickleRefuseTheStart()
         {
             Colony.AddHediff(bob, "TYP_Hediff_Tickled");
