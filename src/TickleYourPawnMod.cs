@@ -48,13 +48,12 @@ namespace TickleYourPawn
                 Settings = GetSettings<TickleYourPawnSettings>();
             }
 
-            Rect outRect = inRect;
             // The content is a fixed 820 units tall whatever the window size, and 16 narrower than
             // the window to leave room for the vertical scrollbar; rows added past that height
             // would be cut off.
             Rect viewRect = new Rect(0f, 0f, inRect.width - 16f, 820f);
 
-            Widgets.BeginScrollView(outRect, ref scrollPosition, viewRect);
+            Widgets.BeginScrollView(inRect, ref scrollPosition, viewRect);
 
             Listing_Standard listing = new Listing_Standard();
             listing.Begin(viewRect);

@@ -48,21 +48,17 @@ namespace TickleYourPawn.Jobs
                     continue;
                 }
 
-                // The lambda runs later, when the option is picked, so it must hold this
-                // iteration's pawn.
-                Pawn capturedTarget = targetPawn;
-
                 FloatMenuOption option = new FloatMenuOption(
                     "TYP_FloatMenu_TicklePawn".Translate(),
                     () =>
                     {
-                        Job job = new Job(TYP_JobDefOf.TYP_TicklePawn, capturedTarget);
+                        Job job = new Job(TYP_JobDefOf.TYP_TicklePawn, targetPawn);
                         actor.jobs.TryTakeOrderedJob(job);
                     },
                     MenuOptionPriority.Default
                 );
 
-                yield return FloatMenuUtility.DecoratePrioritizedTask(option, actor, capturedTarget);
+                yield return FloatMenuUtility.DecoratePrioritizedTask(option, actor, targetPawn);
             }
         }
     }

@@ -56,8 +56,7 @@ namespace TickleYourPawn.Jobs
             this.FailOnDestroyedOrNull(TargetPawnIndex);
             this.FailOn(delegate
             {
-                string reason;
-                return !TickleUtility.CanContinueTickleJob(pawn, TargetPawn, out reason);
+                return !TickleUtility.CanContinueTickleJob(pawn, TargetPawn, out _);
             });
 
             yield return Toils_Goto.GotoThing(TargetPawnIndex, PathEndMode.Touch);

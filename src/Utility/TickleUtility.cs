@@ -932,25 +932,25 @@ namespace TickleYourPawn.Utility
                 return 0;
             }
 
-            float rollA = Rand.Value;
+            float roll = Rand.Value;
             if (fatigueLevel == 1)
             {
-                return rollA < 0.6f ? 0 : 1;
+                return roll < 0.6f ? 0 : 1;
             }
 
             if (fatigueLevel == 2)
             {
-                return rollA < 0.3f ? 1 : 2;
+                return roll < 0.3f ? 1 : 2;
             }
 
             if (fatigueLevel == 3)
             {
-                return rollA < 0.2f ? 2 : 3;
+                return roll < 0.2f ? 2 : 3;
             }
 
             if (fatigueLevel == 4)
             {
-                return rollA < 0.15f ? 3 : 4;
+                return roll < 0.15f ? 3 : 4;
             }
 
             return 4;
