@@ -88,8 +88,8 @@ namespace TickleYourPawn
     public class TickleYourPawnSettings : ModSettings
     {
         /// <summary>
-        /// These constants feed ExposeData for keys missing from the saved file and feed
-        /// ResetToDefaults; the field initializers below repeat the same literals.
+        /// These constants feed ExposeData for keys missing from the saved file, ResetToDefaults
+        /// and the field initializers below.
         /// </summary>
         public const int DefaultTickleDurationTicks = 600;
         public const int DefaultBeingTickledDurationTicks = 600;
@@ -117,28 +117,28 @@ namespace TickleYourPawn
         /// ClampValues keeps this between 60 and DefaultFatigueDropTicks (2500), the same bounds
         /// its input row uses.
         /// </summary>
-        public int tickleDurationTicks = 600;
+        public int tickleDurationTicks = DefaultTickleDurationTicks;
         public int tickleTargetRule = DefaultTickleTargetRule;
         public bool preserveTargetJobAlways = DefaultPreserveTargetJobAlways;
         /// <summary>
         /// This is never set on its own: no input row is drawn for it, and ClampValues overwrites
         /// it with tickleDurationTicks.
         /// </summary>
-        public int beingTickledDurationTicks = 600;
+        public int beingTickledDurationTicks = DefaultBeingTickledDurationTicks;
 
-        public float moodImpactMultiplier = 1f;
-        public float opinionImpactMultiplier = 1f;
-        public float moodDurationHours = 8f;
-        public float opinionDurationHours = 8f;
+        public float moodImpactMultiplier = DefaultMoodImpactMultiplier;
+        public float opinionImpactMultiplier = DefaultOpinionImpactMultiplier;
+        public float moodDurationHours = DefaultMoodDurationHours;
+        public float opinionDurationHours = DefaultOpinionDurationHours;
 
-        public int actorTickleMoodEffect = 2;
-        public float actorTickleJoyBase = 0.10f;
+        public int actorTickleMoodEffect = DefaultActorTickleMoodEffect;
+        public float actorTickleJoyBase = DefaultActorTickleJoyBase;
 
-        public float prisonerResistanceBase = 0.10f;
-        public float prisonerWillBase = 0.075f;
-        public float slaveSuppressionBase = 0.02f;
+        public float prisonerResistanceBase = DefaultPrisonerResistanceBase;
+        public float prisonerWillBase = DefaultPrisonerWillBase;
+        public float slaveSuppressionBase = DefaultSlaveSuppressionBase;
 
-        public int fatigueDropTicks = 2500;
+        public int fatigueDropTicks = DefaultFatigueDropTicks;
 
         /// <summary>
         /// These hold the text-field contents, one per numeric setting, so partial input such as

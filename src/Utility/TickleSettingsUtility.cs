@@ -24,7 +24,7 @@ namespace TickleYourPawn.Utility
                 {
                     return Settings.tickleDurationTicks;
                 }
-                return 600;
+                return TickleYourPawnSettings.DefaultTickleDurationTicks;
             }
         }
 
@@ -47,7 +47,7 @@ namespace TickleYourPawn.Utility
                 {
                     return Settings.prisonerResistanceBase;
                 }
-                return 0.10f;
+                return TickleYourPawnSettings.DefaultPrisonerResistanceBase;
             }
         }
 
@@ -59,7 +59,7 @@ namespace TickleYourPawn.Utility
                 {
                     return Settings.prisonerWillBase;
                 }
-                return 0.075f;
+                return TickleYourPawnSettings.DefaultPrisonerWillBase;
             }
         }
 
@@ -71,7 +71,7 @@ namespace TickleYourPawn.Utility
                 {
                     return Settings.slaveSuppressionBase;
                 }
-                return 0.02f;
+                return TickleYourPawnSettings.DefaultSlaveSuppressionBase;
             }
         }
 
@@ -87,7 +87,7 @@ namespace TickleYourPawn.Utility
                 {
                     return Settings.fatigueDropTicks;
                 }
-                return 2500;
+                return TickleYourPawnSettings.DefaultFatigueDropTicks;
             }
         }
 
@@ -99,7 +99,7 @@ namespace TickleYourPawn.Utility
                 {
                     return Settings.actorTickleMoodEffect;
                 }
-                return 2;
+                return TickleYourPawnSettings.DefaultActorTickleMoodEffect;
             }
         }
 
@@ -111,7 +111,7 @@ namespace TickleYourPawn.Utility
                 {
                     return Settings.actorTickleJoyBase;
                 }
-                return 0.10f;
+                return TickleYourPawnSettings.DefaultActorTickleJoyBase;
             }
         }
 
@@ -174,10 +174,10 @@ namespace TickleYourPawn.Utility
         {
             // Without settings, the multipliers default to 1 and the durations to 8 hours, which
             // leaves the base numbers below unscaled.
-            float moodMultiplier = Settings == null ? 1.0f : Settings.moodImpactMultiplier;
-            float opinionMultiplier = Settings == null ? 1.0f : Settings.opinionImpactMultiplier;
-            float moodDurationHours = Settings == null ? 8.0f : Settings.moodDurationHours;
-            float opinionDurationHours = Settings == null ? 8.0f : Settings.opinionDurationHours;
+            float moodMultiplier = Settings == null ? TickleYourPawnSettings.DefaultMoodImpactMultiplier : Settings.moodImpactMultiplier;
+            float opinionMultiplier = Settings == null ? TickleYourPawnSettings.DefaultOpinionImpactMultiplier : Settings.opinionImpactMultiplier;
+            float moodDurationHours = Settings == null ? TickleYourPawnSettings.DefaultMoodDurationHours : Settings.moodDurationHours;
+            float opinionDurationHours = Settings == null ? TickleYourPawnSettings.DefaultOpinionDurationHours : Settings.opinionDurationHours;
             int actorMood = ActorTickleMoodEffect;
 
             SetMoodThought(TYP_ThoughtDefOf.TYP_Tickled_Playful, 3, moodMultiplier, moodDurationHours);
